@@ -403,4 +403,33 @@ public partial class Plugin : TorchPluginBase, IWpfPlugin
         _status = BuildStatus();
         return _status.ToString();
     }
+
+    /// <summary>
+    /// Reads the snapshot off the config and the planet. Before a ramp starts nothing is tracked, so
+    /// the configured planet is shown.
+    /// </summary>
+    private GravityStatus BuildStatus()
+    {
+        var started = Config.TrackedPlanetId != 0;
+        var planetId = started ? Config.TrackedPlanetId : Config.PlanetEntityId;
+        var planet = GetPlanet(planetId);
+        // Matches Step, which holds the ramp while the configured planet is missing.
+        var state = Config.Enabled && GetGravity(Config.PlanetEntityId) == null ? "Waiting for planet"
+            : !started ? "Not started"
+            : !Config.Enabled ? "Paused"
+            : IsAtLimit ? "At limit"
+            : "Running";
+        return new GravityStatus(
+            state,
+            $"{planet?.StorageName ?? "No planet"} ({planetId})",
+            GetGravity(planet) is { } gravity ? $"{gravity.Intensity:0.###}g" : "-",
+            started ? $"{Config.BaseGravity:0.###}g" : "-",
+            $"{RatePerHour:+0.###;-0.###;0}g/h",
+            HasLimit ? $"{Config.GravityLimit:0.###}g" : "none",
+            FormatDuration(TimeSpan.FromSeconds(_elapsedSeconds)),
+            // A limit behind the current gravity counts as reached.
+            started && HasLimit && RatePerHour != 0
+                ? FormatDuration(TimeSpan.FromHours(Math.Max(0, (Config.GravityLimit - UnlimitedGravity) / RatePerHour)))
+                : "-");
+    }
 }
