@@ -45,7 +45,7 @@ public partial class Plugin : TorchPluginBase, IWpfPlugin
     private const double SaveIntervalSeconds = 30;
 
     /// <summary>Updates between messages to clients.</summary>
-    private const double SyncIntervalSeconds = 5;
+    private const double SyncIntervalUpdates = 5;
 
     private Persistent<Config> _config = null!;
 
@@ -249,7 +249,7 @@ public partial class Plugin : TorchPluginBase, IWpfPlugin
                  $"at {Config.GravityIncrease:0.###}g per {Config.DurationHours:0.##}h");
     }
 
-    /// <summary>Sets the gravity and tells clients about it every <see cref="SyncIntervalSeconds"/> updates.</summary>
+    /// <summary>Sets the gravity and tells clients about it every <see cref="SyncIntervalUpdates"/> updates.</summary>
     private void ApplyGravity(long planetId, IMySphericalNaturalGravityComponent gravity, double intensity)
     {
         // Writes only when the value has actually moved.
@@ -259,7 +259,7 @@ public partial class Plugin : TorchPluginBase, IWpfPlugin
         // This counts updates, not seconds: with 60-tick updates clients hear every fifth one, so
         // they can lag by up to five updates.
         _sinceSync++;
-        if (_sinceSync >= SyncIntervalSeconds)
+        if (_sinceSync >= SyncIntervalUpdates)
         {
             _sinceSync = 0;
             SendToClients(planetId, intensity);
