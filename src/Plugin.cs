@@ -1,10 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Windows.Controls;
 using NLog;
-using Sandbox;
 using Sandbox.Game.Entities;
 using Sandbox.ModAPI;
 using Torch;
@@ -15,7 +14,6 @@ using Torch.API.Session;
 using Torch.Session;
 using VRage.Game.Entity;
 using VRage.Game.ModAPI;
-using VRage.ModAPI;
 
 namespace GravityIncrease;
 
@@ -333,9 +331,9 @@ public partial class Plugin : TorchPluginBase, IWpfPlugin
     public static IMySphericalNaturalGravityComponent? GetGravity(long entityId) => GetGravity(GetPlanet(entityId));
 
     /// <summary>All planets in the world with their entity IDs, names, and gravity.</summary>
-    public System.Collections.Generic.List<PlanetInfo> GetPlanets()
+    public List<PlanetInfo> GetPlanets()
     {
-        var planets = new System.Collections.Generic.List<PlanetInfo>();
+        var planets = new List<PlanetInfo>();
         foreach (var entity in MyEntities.GetEntities())
         {
             if (entity is not MyPlanet planet)
